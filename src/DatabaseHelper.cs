@@ -6,6 +6,7 @@ using System.Text;
 using System.Xml.Linq;
 using Microsoft.SqlServer.Management.Smo;
 using Microsoft.SqlServer.Management.Common;
+using Index = Microsoft.SqlServer.Management.Smo.Index;
 
 namespace SQLDocumentationX
 {
