@@ -29,6 +29,8 @@ namespace Microsoft.SqlServer.Management.Smo
         public DependencyTree DiscoverDependencies(SqlSmoObject[] objects, DependencyType type)
         {
             List<ScriptSchemaObjectBase> found = new List<ScriptSchemaObjectBase>();
+            List<ScriptSchemaObjectBase> all = server.Databases.SelectMany(d => d.Tables.Concat<ScriptSchemaObjectBase>(d.Views)
+                .Concat(d.UserDefinedFunctions).Concat(d.StoredProcedures)).ToList();
             Stack<ScriptSchemaObjectBase> todo = new Stack<ScriptSchemaObjectBase>(objects.Cast<ScriptSchemaObjectBase>());
             while (todo.Count > 0)
             {
@@ -38,8 +40,7 @@ namespace Microsoft.SqlServer.Management.Smo
                 found.Add(o);
                 IEnumerable<ScriptSchemaObjectBase> next = type == DependencyType.Parents
                     ? o.References
-                    : server.Databases.SelectMany(d => d.Tables.Concat<ScriptSchemaObjectBase>(d.Views)
-                        .Concat(d.UserDefinedFunctions).Concat(d.StoredProcedures)).Where(a => a.References.Contains(o));
+                    : all.Where(a => a.References.Contains(o));
                 foreach (ScriptSchemaObjectBase n in next)
                     todo.Push(n);
             }
