@@ -62,7 +62,7 @@ namespace Example
                 Text = "CREATE PROCEDURE dbo.GetCustomerOrders @Name nvarchar(100) AS SELECT Id FROM dbo.CustomerOrders WHERE Name = @Name"
             };
             procedure.References.Add(view);
-            db.StoredProcedures.Add(procedure);
+            db.StoredProcedures.AddRange(new[] { procedure, new StoredProcedure { Parent = db, Name = "sp_helpdiagrams", IsSystemObject = true } });
             UserDefinedFunction function = new UserDefinedFunction
             {
                 Parent = db,

@@ -146,7 +146,7 @@ namespace SQLDocumentationX
                 sb.AppendLine("<br />");
                 foreach (string str in strC)
                 {
-                    sb.AppendLine(str);
+                    sb.AppendLine(str.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;"));
                     sb.AppendLine("<br />");
                     sb.AppendLine("<font color='red'>GO</font>");
                     sb.AppendLine("<br />");
@@ -229,7 +229,7 @@ namespace SQLDocumentationX
                             new XElement("Name",l.Name),
                             new XElement("FileName",l.FileName))),
                      new XElement("Users",
-                        new XAttribute("Count",db.Users.Count),
+                        new XAttribute("Count",db.Users.Cast<User>().Count(u => !string.IsNullOrEmpty(u.Login))),
                         from User u in db.Users
                         where !string.IsNullOrEmpty(u.Login)
                         select new XElement("User",
@@ -237,28 +237,28 @@ namespace SQLDocumentationX
                             new XElement("LoginName", u.Login),
                             new XElement("LoginType", u.LoginType))),
                     new XElement("Tables",
-                        new XAttribute("Count", db.Tables.Count),
+                        new XAttribute("Count", db.Tables.Cast<Table>().Count(t => !t.IsSystemObject)),
                         from Table t in db.Tables
                         where !t.IsSystemObject
                         select new XElement("Table",
                             new XElement("Schema", t.Schema),
                             new XElement("Name", t.Name))),
                     new XElement("Views",
-                        new XAttribute("Count", db.Views.Count),
+                        new XAttribute("Count", db.Views.Cast<View>().Count(v => !v.IsSystemObject)),
                         from View v in db.Views
                         where !v.IsSystemObject
                         select new XElement("View",
                             new XElement("Schema", v.Schema),
                             new XElement("Name", v.Name))),
                     new XElement("Functions",
-                        new XAttribute("Count", db.UserDefinedFunctions.Count),
+                        new XAttribute("Count", db.UserDefinedFunctions.Cast<UserDefinedFunction>().Count(f => !f.IsSystemObject)),
                         from UserDefinedFunction f in db.UserDefinedFunctions
                         where !f.IsSystemObject
                         select new XElement("Function",
                             new XElement("Schema", f.Schema),
                             new XElement("Name", f.Name))),
                     new XElement("StoredProcedures",
-                        new XAttribute("Count", db.StoredProcedures.Count),
+                        new XAttribute("Count", db.StoredProcedures.Cast<StoredProcedure>().Count(p => !p.IsSystemObject)),
                         from StoredProcedure p in db.StoredProcedures
                         where !p.IsSystemObject
                         select new XElement("StoredProcedure",

@@ -25,6 +25,8 @@ namespace Tests
             Assert.Equal("PRIMARY", (string)db.Element("FileGroups").Attribute("Default"));
             Assert.Equal("/var/opt/mssql/data/Shop_log.ldf", (string)db.Element("LogFiles").Element("LogFile").Element("FileName"));
             Assert.Equal(new[] { "shop_app" }, Names(db.Element("Users")));
+            Assert.Equal("1", (string)db.Element("Users").Attribute("Count"));
+            Assert.Equal("2", (string)db.Element("Tables").Attribute("Count"));
             Assert.Equal(new[] { "Customer", "Order" }, Names(db.Element("Tables")));
             Assert.Equal(new[] { "CustomerOrders" }, Names(db.Element("Views")));
             Assert.Equal(new[] { "OrderCount" }, Names(db.Element("Functions")));
