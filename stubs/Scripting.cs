@@ -126,6 +126,6 @@ namespace Microsoft.SqlServer.Management.Smo
 
         private static string Bracket(string name) => "[" + name.Replace("]", "]]") + "]";
 
-        private static string Literal(string value) => "N'" + value.Replace("'", "''") + "'";
+        private static string Literal(string value) => "N" + Urn.Quote(value);
     }
 }
