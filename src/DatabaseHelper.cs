@@ -188,8 +188,8 @@ namespace SQLDocumentationX
 
         public XDocument GetDatabaseSummary(Database db)
         {
-            XDeclaration xDec = new XDeclaration("1.0", "utf-8", "yes");
-            XDocument xDoc = new XDocument(xDec,
+            return new XDocument(
+                new XDeclaration("1.0", "utf-8", "yes"),
                 new XProcessingInstruction("xml-stylesheet", "type='text/xsl' href='style/database.xslt'"),
                 new XElement("Database",
                     new XAttribute("Id", db.DatabaseGuid.ToString()),
@@ -264,8 +264,6 @@ namespace SQLDocumentationX
                         select new XElement("StoredProcedure",
                             new XElement("Schema", p.Schema),
                             new XElement("Name", p.Name)))));
-
-            return xDoc;
         }
 
         public XDocument GetObjectCollection(string type,XDocument databasesummary)
@@ -276,7 +274,7 @@ namespace SQLDocumentationX
             // makes Substring throw.
             XElement xEleType = databasesummary.Root.Element(type);
 
-            var v = new XDocument(
+            return new XDocument(
                 new XDeclaration("1.0", "UTF-8", "yes"),
                 new XProcessingInstruction("xml-stylesheet", "type='text/xsl' href='style/objectCollection.xslt'"),
                 new XElement("Items",
@@ -286,8 +284,6 @@ namespace SQLDocumentationX
                     select new XElement("Item",
                         new XElement("Schema", i.Element("Schema").Value),
                         new XElement("Name", i.Element("Name").Value))));
-
-            return v;
         }
     }
 }
